@@ -43,6 +43,8 @@ static class Native
         [FieldOffset(24)] public UIntPtr Extra;
     }
 
+    internal const uint MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_NOREPEAT = 0x4000, VK_SPACE = 0x20;
+
     [DllImport("user32.dll", SetLastError = true)]
     internal static extern bool RegisterHotKey(IntPtr window, int id, uint mods, uint key);
 

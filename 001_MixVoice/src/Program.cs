@@ -254,8 +254,8 @@ namespace MixVoice
                             SaveWindow(settings, folder, language + "-settings-" +
                                 (installable.family == "zipformer-online" ? "native" : "offline"));
                     }
-                    using (SpeechLanguageWindow languages = new SpeechLanguageWindow(engine, true))
-                        SaveWindow(languages, folder, language + "-speech-language");
+                    using (SpeechLanguageWindow speech = new SpeechLanguageWindow(engine, true))
+                        SaveWindow(speech, folder, language + "-speech-language");
                     using (AboutWindow about = new AboutWindow(null))
                         SaveWindow(about, folder, language + "-about");
                     for (int topicIndex = 0; topicIndex < 8; topicIndex++)

@@ -334,9 +334,9 @@ namespace MixVoice {
                     // Once a session is cancelled, finishing it throws instead of returning text.
                     try { engine.FinishSession(session, null); } catch (OperationCanceledException) { cancelled = true; }
                     Assert(cancelled);
-                    // With no models, these calls return an error code rather than throwing.
-                    Assert(engine.TranscribeFile("unused", CancellationToken.None, null).Code == ErrorCode.NoInstalledModel);
-                    Assert(engine.ProbeHardware().LogicalCores > 0 && engine.RunBenchmark(CancellationToken.None).Code == ErrorCode.NoInstalledModel);
+                    // These calls return the explicit not-supported code rather than throwing.
+                    Assert(engine.TranscribeFile("unused", CancellationToken.None, null).Code == ErrorCode.NotImplementedInThisVersion);
+                    Assert(engine.ProbeHardware().LogicalCores > 0 && engine.RunBenchmark(CancellationToken.None).Code == ErrorCode.NotImplementedInThisVersion);
                 }
             });
             Check("six-languages-complete-placeholders-and-fallback", delegate {

@@ -353,7 +353,10 @@ internal sealed class FocusTarget
     }
     public void InspectInitial()
     {
-        Inspect(); initialSafe = Safe;
+        // Without UI Automation (Mono) Inspect cannot even be compiled, so its own catch never
+        // runs; that also leaves the target unsafe.
+        try { Inspect(); } catch { Safe = false; }
+        initialSafe = Safe;
     }
     private void Inspect()
     {
