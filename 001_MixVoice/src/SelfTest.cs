@@ -43,6 +43,8 @@ namespace MixVoice {
             // The sentinel persists between runs. The first run expects setup to be pending, and
             // the next run expects it to be completed. Deleting only the sentinel makes the first
             // branch's assertion throw.
+            // The state at startup, before the welcome window below completes setup.
+            bool pending = Preferences.NeedsSetup;
             if (File.Exists(sentinel)) {
                 Assert(!Preferences.NeedsSetup);
             } else {
@@ -57,7 +59,7 @@ namespace MixVoice {
                 File.WriteAllText(sentinel, "completed");
             }
             // One line is appended per run, so the file records the sequence of startup states.
-            File.AppendAllText(Path.Combine(folder, "startup-checks.txt"), "PASS " + (StoragePaths.Portable ? "portable" : "regular") + " " + (Preferences.NeedsSetup ? "pending" : "completed") + Environment.NewLine);
+            File.AppendAllText(Path.Combine(folder, "startup-checks.txt"), "PASS " + (StoragePaths.Portable ? "portable" : "regular") + " " + (pending ? "pending" : "completed") + Environment.NewLine);
             return 0;
         }
 
