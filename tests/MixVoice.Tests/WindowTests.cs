@@ -80,25 +80,60 @@ namespace MixVoice.Tests {
         }
 
         [Fact]
-        public void MeterClampsRawLevels() {
-            // The trial meter is fed level × 5000, which passes the 1000 scale for loud speech.
-            Assert.Equal(1000, new MixMeter { Value = 5000 }.Value);
-            Assert.Equal(0, new MixMeter { Value = -3 }.Value);
+        public void DiagnosticModesWriteHelpAndRefuseUnknownArguments() {
+            // Program.Main as the command line reaches it.
+            Func<string[], int> main = args => (int)typeof(AppWindow).Assembly.EntryPoint.Invoke(null, new object[] { args });
+            Assert.Equal(2, main(new[] { "--bogus" }));
+            string help = Path.Combine(Root, "help");
+            Assert.Equal(0, main(new[] { "--dump-help", help }));
+            Assert.Equal(L10n.Languages.Select(l => "HELP." + l + ".md"), Directory.GetFiles(help).Select(Path.GetFileName).OrderBy(f => Array.IndexOf(L10n.Languages, f.Split('.')[1])));
         }
 
         [Fact]
-        public void AdviceReasonGivesCoresAsCountAndMemoryAsBytes() {
-            string original = L10n.Lang;
-            try {
-                L10n.Lang = "ru";
-                CatalogModel model = Catalog.Builtin().models.First(m => m.benchmarkProfiles.Length > 0);
-                HardwareProfile profile = WelcomeWindow.SampleHardware(); profile.LogicalCores = 1;
-                ModelAdvice few = HardwareAdvisor.Check(profile, model, false);
-                Assert.Equal("Медленно: ядер процессора меньше " + few.Value, Theme.AdviceReason(few));
-                profile.TotalMemory = 1;
-                ModelAdvice memory = HardwareAdvisor.Check(profile, model, false);
-                Assert.Equal("Нужно не меньше " + ModelPresentation.Bytes(memory.Value) + " памяти", Theme.AdviceReason(memory));
-            } finally { L10n.Lang = original; }
+        public void RecordingKeyHoldStartsReleaseStopsAndEscapeCancels() {
+            RecordingKeyPolicy policy = new RecordingKeyPolicy { Choice = RecordingKey.RightAlt };
+            policy.Feed(165, true, false, 0, false, false);
+            Assert.Equal(KeyAction.Press, policy.Tick(200));
+            policy.Active = true;
+            Assert.Equal(KeyAction.Cancel, policy.Feed(27, true, false, 300, false, false));
+            Assert.True(policy.Swallow);
+            // Synthetic input, such as the Ctrl+V the program sends itself, changes nothing.
+            Assert.Equal(KeyAction.None, policy.Feed(165, false, true, 400, false, false));
+        }
+
+        [Fact]
+        public void LateResultOfACancelledSessionCannotBeInserted() {
+            SessionStateMachine machine = new SessionStateMachine();
+            long id = machine.Begin();
+            Assert.True(machine.Move(id, SessionState.Recording, SessionState.Finalizing));
+            machine.Cancel();
+            Assert.False(machine.Move(id, SessionState.Finalizing, SessionState.Inserting));
+        }
+
+        sealed class Board : IClipboardStore {
+            public object Value = "old"; public uint Number = 1;
+            public uint Sequence { get { return Number; } }
+            public object Capture() { return Value; }
+            public void Write(string text) { Value = text; Number++; }
+            public void Restore(object value) { Value = value; Number++; }
+        }
+
+        [Fact]
+        public void ClipboardIsRestoredUnlessSomeoneElseWroteMeanwhile() {
+            Board board = new Board(); bool attempted;
+            Assert.True(ClipboardTransfer.Run(board, "text", () => true, delegate { Assert.Equal("text", board.Value); }, delegate { }, out attempted));
+            Assert.Equal("old", board.Value);
+            ClipboardTransfer.Run(board, "text", () => true, delegate { board.Value = "newer"; board.Number++; }, delegate { }, out attempted);
+            Assert.Equal("newer", board.Value);
+        }
+
+        [Fact]
+        public void ImprovementOffersOnlyAnAccurateModelCoveringTheLanguages() {
+            CatalogModel[] models = Catalog.Builtin().models;
+            HardwareProfile profile = WelcomeWindow.SampleHardware();
+            CatalogModel better = HardwareAdvisor.Improvement(models.First(m => m.id == "gigaam-v2-int8"), models, profile);
+            Assert.True(better.categories.Contains("accuracy") && better.languages.Contains("ru"));
+            Assert.Null(HardwareAdvisor.Improvement(models[0], models.Where(m => m.languages.Length == 1).ToArray(), profile));
         }
     }
 }
