@@ -1,6 +1,6 @@
 /* Stands in for Windows' gdi32.dll under Mono on Linux (Mono maps gdi32.dll to libgdiplus, which
    lacks these; MixVoice.exe.config maps it here): memory DCs are plain tokens. */
-#include <dlfcn.h>
+#include "gdiplus.h"
 #include <stdint.h>
 
 typedef void *HANDLE;
@@ -11,11 +11,4 @@ HANDLE SelectObject(HANDLE dc, HANDLE object) { return 0; }
 
 /* Mono's Bitmap.GetHbitmap hands out a libgdiplus image as the bitmap handle, so deleting the
    object disposes that image. */
-int DeleteObject(HANDLE object)
-{
-    void *gdiplus = dlopen("libgdiplus.so.0", RTLD_LAZY | RTLD_NOLOAD);
-    int (*dispose)(HANDLE) = gdiplus ? (int (*)(HANDLE))dlsym(gdiplus, "GdipDisposeImage") : 0;
-    if (object && dispose) dispose(object);
-    if (gdiplus) dlclose(gdiplus);
-    return 1;
-}
+int DeleteObject(HANDLE object) { dispose_image(object); return 1; }

@@ -1,6 +1,6 @@
 /* Stands in for Windows' user32.dll under Mono on Linux: no window of another program, no key
    held, no hook or clipboard events; calls that must succeed for the caller to go on do. */
-#include <dlfcn.h>
+#include "gdiplus.h"
 #include <stdint.h>
 
 typedef void *HANDLE;
@@ -34,11 +34,4 @@ HANDLE GetOpenClipboardWindow(void) { return 0; }
 
 /* Mono's Bitmap.GetHicon hands out a libgdiplus image as the icon handle, so destroying the icon
    disposes that image. */
-int DestroyIcon(HANDLE icon)
-{
-    void *gdiplus = dlopen("libgdiplus.so.0", RTLD_LAZY | RTLD_NOLOAD);
-    int (*dispose)(HANDLE) = gdiplus ? (int (*)(HANDLE))dlsym(gdiplus, "GdipDisposeImage") : 0;
-    if (icon && dispose) dispose(icon);
-    if (gdiplus) dlclose(gdiplus);
-    return 1;
-}
+int DestroyIcon(HANDLE icon) { dispose_image(icon); return 1; }

@@ -74,11 +74,8 @@ namespace MixSpeech {
         /// </summary>
         public static CatalogModel Improvement(CatalogModel current, CatalogModel[] candidates, HardwareProfile p) {
             if (current.categories.Contains("accuracy")) return null;
-            return candidates.FirstOrDefault(m => {
-                AdviceStatus status = Check(p, m, false).Status;
-                return m.id != current.id && m.status == "ready" && m.categories.Contains("accuracy")
-                    && current.languages.All(l => m.languages.Contains(l)) && (status == AdviceStatus.Recommended || status == AdviceStatus.Suitable);
-            });
+            return candidates.FirstOrDefault(m => m.id != current.id && m.status == "ready" && m.categories.Contains("accuracy")
+                && current.languages.All(l => m.languages.Contains(l)) && Check(p, m, false).Status is AdviceStatus.Recommended or AdviceStatus.Suitable);
         }
     }
 

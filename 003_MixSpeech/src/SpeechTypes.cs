@@ -81,7 +81,7 @@ namespace MixSpeech {
   /// </summary>
   public sealed class SpeechSession : IDisposable {
     /// <summary>120 s of 16 kHz audio.</summary>
-    internal const int MaximumSamples = 120 * 16000;
+    public const int MaximumSamples = 120 * 16000;
     internal readonly object Sync = new object(), NativeSync = new object();
     internal readonly SpeechEngine Owner;
     internal readonly long Id;
