@@ -27,7 +27,9 @@ namespace MixSpeech {
                 source = setting == null ? null : System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(setting)).Trim();
                 if (source == "") source = null;
                 string data = Stored("catalog.json", 1 << 20), signature = Stored("catalog.json.sig", 64);
-                if (data != null) Current = Accept(File.ReadAllBytes(data), signature == null ? null : File.ReadAllBytes(signature), 0);
+                // Only a stored catalogue older than the built-in one is a rollback: after an update
+                // of the program, the built-in catalogue may be the newer.
+                if (data != null) Current = Accept(File.ReadAllBytes(data), signature == null ? null : File.ReadAllBytes(signature), Catalog.Builtin().version - 1);
             } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
                 LastError = ErrorMessages.Code(e);
             }
