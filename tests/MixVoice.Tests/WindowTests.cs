@@ -94,6 +94,7 @@ namespace MixVoice.Tests {
             RecordingKeyPolicy policy = new RecordingKeyPolicy { Choice = RecordingKey.RightAlt };
             policy.Feed(165, true, false, 0, false, false);
             Assert.Equal(KeyAction.Press, policy.Tick(200));
+            Assert.Equal(KeyAction.Release, policy.Feed(165, false, false, 250, false, false));
             policy.Active = true;
             Assert.Equal(KeyAction.Cancel, policy.Feed(27, true, false, 300, false, false));
             Assert.True(policy.Swallow);
