@@ -22,6 +22,7 @@ namespace MixSpeech {
 
         public CatalogUpdates(string modelRoot) {
             root = modelRoot;
+            Catalog builtin = Catalog.Builtin();
             try {
                 string setting = Stored("catalog.source", 2048);
                 source = setting == null ? null : System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(setting)).Trim();
@@ -29,11 +30,11 @@ namespace MixSpeech {
                 string data = Stored("catalog.json", 1 << 20), signature = Stored("catalog.json.sig", 64);
                 // Only a stored catalogue older than the built-in one is a rollback: after an update
                 // of the program, the built-in catalogue may be the newer.
-                if (data != null) Current = Accept(File.ReadAllBytes(data), signature == null ? null : File.ReadAllBytes(signature), Catalog.Builtin().version - 1);
+                if (data != null) Current = Accept(File.ReadAllBytes(data), signature == null ? null : File.ReadAllBytes(signature), builtin.version - 1);
             } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
                 LastError = ErrorMessages.Code(e);
             }
-            if (Current == null) Current = Catalog.Builtin();
+            if (Current == null) Current = builtin;
         }
 
         /// <summary>A stored file's path, or null when absent; a file over maximum bytes is refused.</summary>
