@@ -54,6 +54,8 @@ internal sealed class Overlay : Form
     {
         FormBorderStyle = FormBorderStyle.None;
         ShowInTaskbar = false;
+        // Manual keeps the bottom-centre location that Present sets before the handle exists.
+        StartPosition = FormStartPosition.Manual;
         TopMost = true;
         AutoScaleMode = AutoScaleMode.None;
         Size = new Size(680, 170);

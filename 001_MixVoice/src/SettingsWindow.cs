@@ -29,8 +29,8 @@ internal sealed class SettingsWindow : AppWindow
         Label technical=Theme.Text(shown==null?"":shown.displayName,24,128,328,28,true,9); model.Controls.Add(technical);
         Label recognitionMode=Theme.Text(shown==null?"":ModelPresentation.Mode(shown),24,156,328,36,true,8.5f); model.Controls.Add(recognitionMode);
         // The speech-language dialog may change the policy, so the active model is selected again
-        // and the three labels are refreshed.
-        Button language=Theme.Button("Язык речи…",()=>{using(SpeechLanguageWindow window=new SpeechLanguageWindow(engine,sample))window.ShowDialog(this);ModelInfo current=Preferences.Speech.Select(engine.EnumerateModels(),Preferences.ModelId,Preferences.ModelRevision);name.Text=current==null?L10n.T("Не установлена"):ModelPresentation.Name(current.Definition);technical.Text=current==null?"":current.Definition.displayName;recognitionMode.Text=current==null?"":ModelPresentation.Mode(current.Definition);},false);language.AutoSize=false;language.Width=204;Place(model,language,148,192);
+        // and the three labels are refreshed; sample mode keeps its sample model.
+        Button language=Theme.Button("Язык речи…",()=>{using(SpeechLanguageWindow window=new SpeechLanguageWindow(engine,sample))window.ShowDialog(this);if(sample)return;ModelInfo current=Preferences.Speech.Select(engine.EnumerateModels(),Preferences.ModelId,Preferences.ModelRevision);name.Text=current==null?L10n.T("Не установлена"):ModelPresentation.Name(current.Definition);technical.Text=current==null?"":current.Definition.displayName;recognitionMode.Text=current==null?"":ModelPresentation.Mode(current.Definition);},false);language.AutoSize=false;language.Width=204;Place(model,language,148,192);
         Place(model,Theme.Button("Модели…",models,false),24,192);
         general.Controls.Add(Theme.Text(L10n.T("Язык интерфейса"),24,56,328,24,true));
         // Index 0 is Auto and the rest are L10n.Languages shifted by one; a stored value not in

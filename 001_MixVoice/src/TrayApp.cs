@@ -193,7 +193,7 @@ namespace MixVoice
                     // A manual check reports every non-network error. An automatic check stays
                     // silent on "UpdateRollback". Network errors are always ignored.
                     if (manual) MessageBox.Show(UpdateMessages.Message(ex), "MixVoice", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    else if (ex.Message != "UpdateRollback") tray.ShowBalloonTip(6000, "MixVoice", UpdateMessages.Message(ex), ToolTipIcon.Warning);
+                    else if (ex.Message != "UpdateRollback") { improvementBalloon = false; tray.ShowBalloonTip(6000, "MixVoice", UpdateMessages.Message(ex), ToolTipIcon.Warning); }
                 }
             }
             finally
@@ -305,15 +305,15 @@ namespace MixVoice
         }
         private void RequestExit()
         {
-            // Welcome and catalog run nested ShowDialog loops. Exit is posted after they close so
-            // that ExitThread runs once those loops have returned.
+            // Welcome, settings and catalog run nested ShowDialog loops. Exit is posted after they
+            // close so that ExitThread runs once those loops have returned.
             if (welcome != null) { welcome.FormClosed += delegate { Post(ExitThread); }; welcome.Close(); return; }
-            if (settings != null) settings.Close();
+            if (settings != null) { settings.FormClosed += delegate { Post(ExitThread); }; settings.Close(); if (catalogWindow != null) catalogWindow.Close(); return; }
             if (catalogWindow != null) { catalogWindow.FormClosed += delegate { Post(ExitThread); }; catalogWindow.Close(); return; }
             ExitThread();
         }
 
-        private void Balloon(string key) { tray.ShowBalloonTip(6000, "MixVoice", L10n.T(key), ToolTipIcon.Info); }
+        private void Balloon(string key) { improvementBalloon = false; tray.ShowBalloonTip(6000, "MixVoice", L10n.T(key), ToolTipIcon.Info); }
         /// <summary>
         /// Nothing is posted after exit starts. BeginInvoke on a destroyed handle throws
         /// InvalidOperationException, and the action is then dropped.

@@ -68,8 +68,9 @@ namespace MixVoice
                 // (null outside sample mode), and the model step shows its "studying the computer"
                 // text.
                 try { hardware = await Task.Run(() => sample ? SampleHardware() : engine.ProbeHardware()); } catch { }
-                // The window may have been closed while the probe ran.
-                if (!IsDisposed)
+                // The window may have been closed while the probe ran. A download started
+                // meanwhile keeps its layout and cancel button; its own redraw shows the advice.
+                if (!IsDisposed && download == null)
                 {
                     // Redraw so that the advice reflects the probed hardware. The constructor's
                     // first draw had none outside sample mode.
@@ -348,7 +349,7 @@ namespace MixVoice
             body.Controls.Add(Theme.Link("Выбрать другую модель", () => Expand(!alternatives.Visible)));
             alternatives = new FlowLayoutPanel { Width = 688, Height = 464, Visible = false, WrapContents = true, Margin = Padding.Empty };
             body.Controls.Add(alternatives);
-            foreach (var model in engine.EnumerateCatalog())
+            foreach (var model in catalog)
             {
                 // Matched by id alone, so any installed revision counts as existing.
                 var existing = installed.FirstOrDefault(i => i.Id == model.id);

@@ -80,6 +80,19 @@ namespace MixVoice.Tests {
         }
 
         [Fact]
+        public void WelcomeOffersNoRevokedModel() {
+            using (SpeechEngine engine = new SpeechEngine(Path.Combine(Root, "models"))) {
+                CatalogModel revoked = engine.EnumerateCatalog()[1], kept = engine.EnumerateCatalog()[2];
+                engine.Store.Catalog.revocations.Add(new Revocation { id = revoked.id, revision = revoked.revision, reason = "test" });
+                using (WelcomeWindow welcome = new WelcomeWindow(engine, delegate { }, true)) {
+                    Func<CatalogModel, string> tile = m => ModelPresentation.Name(m) + " · " + ModelPresentation.Bytes(m.DiskBytes);
+                    Assert.Contains(tile(kept), All(welcome).Select(c => c.Text));
+                    Assert.DoesNotContain(tile(revoked), All(welcome).Select(c => c.Text));
+                }
+            }
+        }
+
+        [Fact]
         public void DiagnosticModesWriteHelpAndRefuseUnknownArguments() {
             // Program.Main as the command line reaches it.
             Func<string[], int> main = args => (int)typeof(AppWindow).Assembly.EntryPoint.Invoke(null, new object[] { args });
