@@ -139,7 +139,7 @@ namespace MixSpeech {
             // Parakeet comes first, then models sort by id. Within an id, the catalogue's current
             // revision comes before older ones.
             return models.OrderBy(m => m.Id == "parakeet-tdt-0.6b-v3-int8" ? 0 : 1)
-                .ThenBy(m => m.Id).ThenByDescending(m => m.Revision == m.Definition.revision).ToArray();
+                .ThenBy(m => m.Id).ThenByDescending(m => Catalog.models.Any(c => c.id == m.Id && c.revision == m.Revision)).ToArray();
         }
 
         internal void ValidateInstalled(ModelInfo model, bool allowRevoked = false) {
