@@ -91,17 +91,18 @@ namespace MixSpeech {
         // Sessions bound to the model are cancelled before native memory is released: first
         // before the write lock, so that a running decode or preview stops instead of being
         // waited for, then under it for any session that bound meanwhile.
-        SpeechSession[] active;
-        lock (sessions) active = System.Linq.Enumerable.ToArray(
-          System.Linq.Enumerable.Where(sessions, s => s.ModelDirectory != null));
-        foreach (SpeechSession s in active) CancelSession(s);
-        native.EnterWriteLock();
-        try {
+        void CancelBound() {
+          SpeechSession[] active;
           // Copied out because CancelSession removes entries from the set. Sessions that never
           // bound to a model keep running and bind to the next one.
           lock (sessions) active = System.Linq.Enumerable.ToArray(
             System.Linq.Enumerable.Where(sessions, s => s.ModelDirectory != null));
           foreach (SpeechSession s in active) CancelSession(s);
+        }
+        CancelBound();
+        native.EnterWriteLock();
+        try {
+          CancelBound();
           if (recognizer != null) { recognizer.Dispose(); recognizer = null; }
           if (online != null) { online.Dispose(); online = null; }
           if (modelUse != null) { modelUse.Dispose(); modelUse = null; }
