@@ -8,7 +8,7 @@ internal sealed class AboutWindow : AppWindow
     {
         Text=L10n.T("О программе"); ClientSize=new Size(560,468); var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(32),FlowDirection=FlowDirection.TopDown,WrapContents=false};
         Label name=Theme.Label("MixVoice",496,56); name.Font=new Font(Font.FontFamily,26,FontStyle.Bold); panel.Controls.Add(name);
-        panel.Controls.Add(new Label{Text="0.1.0",Width=496,Height=32,ForeColor=Theme.Teal,Margin=new Padding(0,8,0,0)});
+        panel.Controls.Add(new Label{Text=AppInfo.Version,Width=496,Height=32,ForeColor=Theme.Teal,Margin=new Padding(0,8,0,0)});
         panel.Controls.Add(Theme.Label("Распознавание работает локально",496,32));
         panel.Controls.Add(Theme.Label("Голос никуда не отправляется",496,32));
         panel.Controls.Add(Theme.Link("Справка",()=>HelpWindow.Open(this)));

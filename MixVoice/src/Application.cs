@@ -70,13 +70,13 @@ namespace MixVoice {
                 StoragePaths.CheckWritable(application);
                 download = Path.Combine(StoragePaths.UpdatesRoot, Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(download);
-                UpdateFiles.SaveEnvelope(download, signed, "0.1.0");
+                UpdateFiles.SaveEnvelope(download, signed, AppInfo.Version);
                 // A fraction from 0 to 1 is scaled for the meter, e.g. 0.25 becomes 250.
                 var reporter = new Progress<double>(p => meter.Value = (int)(p * 1000));
                 var package = Path.Combine(download, "package.zip");
                 await Task.Run(() => {
                     using (var file = File.Create(package))
-                        UpdateTransport.Fetch(manifest.package.url, file, manifest.package.bytes, "0.1.0", reporter, cancellation.Token);
+                        UpdateTransport.Fetch(manifest.package.url, file, manifest.package.bytes, AppInfo.Version, reporter, cancellation.Token);
                     stage = UpdateFiles.Extract(package, application, manifest, cancellation.Token);
                 });
                 // Work inside Task.Run may finish without throwing, so a cancel made meanwhile is

@@ -133,7 +133,7 @@ namespace MixVoice
                                 // both here and after a failed update.
                                 File.WriteAllText(Path.Combine(
                                     AppDomain.CurrentDomain.BaseDirectory, "update.ready"),
-                                    "0.1.0");
+                                    AppInfo.Version);
                             }
                             else if (!updateFailed)
                             {

@@ -174,10 +174,10 @@ namespace MixVoice
             CancellationToken token = updateCheck.Token;
             try
             {
-                byte[][] objects = await Task.Run(delegate { return UpdateTransport.Check(Preferences.CheckUpdates, "0.1.0", token); });
+                byte[][] objects = await Task.Run(delegate { return UpdateTransport.Check(Preferences.CheckUpdates, AppInfo.Version, token); });
                 token.ThrowIfCancellationRequested();
                 if (!Preferences.CheckUpdates || exiting || objects == null) return;
-                UpdateManifest update = UpdateManifest.Verify(objects[0], objects[1], "0.1.0");
+                UpdateManifest update = UpdateManifest.Verify(objects[0], objects[1], AppInfo.Version);
                 // An update found while recording or while another window is open is dropped until
                 // the next check.
                 if (Busy || settings != null || welcome != null || catalogWindow != null) return;

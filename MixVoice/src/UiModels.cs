@@ -445,7 +445,7 @@ internal static class HelpContent
     }
     internal static string Markdown(string lang)
     {
-        StringBuilder text = new StringBuilder("# MixVoice 0.1.0\n\n");
+        StringBuilder text = new StringBuilder("# MixVoice " + AppInfo.Version + "\n\n");
         foreach (HelpTopic topic in Topics(lang)) text.Append("## ").Append(topic.title).Append("\n\n").Append(topic.body).Append("\n\n");
         return text.ToString();
     }
