@@ -17,7 +17,7 @@ static class IconFactory
     [DllImport("user32.dll")] static extern bool DestroyIcon(IntPtr icon);
 
     /// <summary>Draws the 100px authored artwork itself at any requested size.</summary>
-    public static Bitmap Draw(int size, int state = 0)
+    public static Bitmap Draw(int size, int state = IconState.Idle)
     {
         var bitmap = new Bitmap(size, size, PixelFormat.Format32bppArgb);
         using (var graphics = Graphics.FromImage(bitmap))
@@ -33,7 +33,7 @@ static class IconFactory
                 background.AddArc(3, 3, 38, 38, 180, 90); background.AddArc(59, 3, 38, 38, 270, 90);
                 background.AddArc(59, 59, 38, 38, 0, 90); background.AddArc(3, 59, 38, 38, 90, 90);
                 background.CloseFigure();
-                using (Brush gradient = new LinearGradientBrush(new Point(0, 0), new Point(100, 100), Color.FromArgb(0x57, 0x55, 0xe3), Color.FromArgb(0x1b, 0xab, 0xb9)))
+                using (Brush gradient = new LinearGradientBrush(new Point(0, 0), new Point(100, 100), Theme.Indigo, Theme.Teal))
                     graphics.FillPath(gradient, background);
             }
             using (var cradle = new Pen(Color.White, 7) { StartCap = LineCap.Round, EndCap = LineCap.Round })
@@ -47,13 +47,13 @@ static class IconFactory
                 // vertically.
                 graphics.FillEllipse(microphone, 39, 15, 22, 22); graphics.FillRectangle(microphone, 39, 25, 22, 22); graphics.FillEllipse(microphone, 39, 36, 22, 22);
             }
-            // State 1 gives a red dot and 2 gives gray. Any other value gives amber.
-            Color orb = state == 1 ? Color.FromArgb(0xff, 0x62, 0x76) : state == 2 ? Color.Gray : Color.FromArgb(0xff, 0xbd, 0x31);
+            // Recording gives a red dot and ModelMissing gives gray. Any other value gives amber.
+            Color orb = state == IconState.Recording ? Theme.Red : state == IconState.ModelMissing ? Color.Gray : Theme.Amber;
             using (Brush brush = new SolidBrush(orb)) graphics.FillEllipse(brush, 68, 13, 23, 23);
         }
         return bitmap;
     }
-    public static Icon Make(int state = 0)
+    public static Icon Make(int state = IconState.Idle)
     {
         // Clone makes an Icon with its own copy, so the returned icon stays valid after the handle
         // is destroyed in finally.

@@ -152,7 +152,7 @@ internal sealed class Overlay : Form
         canCopy = text == "Фокус изменился. Нажмите, чтобы скопировать";
         state = Classify(text, canCopy);
     }
-    Color Accent { get { return state == 1 ? Color.FromArgb(255, 98, 118) : state == 3 ? Theme.Amber : state == 5 ? Theme.Muted : Theme.Teal; } }
+    Color Accent { get { return state == 1 ? Theme.Red : state == 3 ? Theme.Amber : state == 5 ? Theme.Muted : Theme.Teal; } }
     /// <summary>
     /// One bitmap is cached per accent colour at base size. Callers must not dispose it; Dispose
     /// frees all of them.
@@ -170,7 +170,7 @@ internal sealed class Overlay : Form
             {
                 for (int i = 18; i >= 2; i -= 2)
                     using (Pen glow = new Pen(Color.FromArgb((int)(12 * (1 - i / 22.0)), Accent), i)) g.DrawPath(glow, path);
-                using (SolidBrush fill = new SolidBrush(Color.FromArgb(235, 38, 41, 56))) g.FillPath(fill, path);
+                using (SolidBrush fill = new SolidBrush(Color.FromArgb(235, Theme.Card))) g.FillPath(fill, path);
                 using (Pen edge = new Pen(Color.FromArgb(190, Accent), 1.2f)) g.DrawPath(edge, path);
             }
         }
@@ -199,7 +199,7 @@ internal sealed class Overlay : Form
             {
                 float height = statusFont.GetHeight(g) * 2, top = 62 - height - 16;
                 using (GraphicsPath panel = Theme.Round(new RectangleF(42, top, 596, height + 16), 12))
-                using (SolidBrush panelFill = new SolidBrush(Color.FromArgb(225, 38, 41, 56))) g.FillPath(panelFill, panel);
+                using (SolidBrush panelFill = new SolidBrush(Color.FromArgb(225, Theme.Card))) g.FillPath(panelFill, panel);
                 RectangleF partialBox = new RectangleF(58, top + 8, 566, height + 1);
                 using (SolidBrush sub = new SolidBrush(Theme.Muted)) g.DrawString(partial, statusFont, sub, partialBox, format);
                 // The stable prefix is redrawn in ink, clipped to its measured regions. It uses

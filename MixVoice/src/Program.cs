@@ -302,7 +302,7 @@ namespace MixVoice
                     SaveMenu(tray.SampleKeys, folder, language + "-tray-keys");
                 }
                 }
-                using (Bitmap bitmap = IconFactory.Draw(256, 0)) bitmap.Save(Path.Combine(folder, "icon.png"), System.Drawing.Imaging.ImageFormat.Png);
+                using (Bitmap bitmap = IconFactory.Draw(256, IconState.Idle)) bitmap.Save(Path.Combine(folder, "icon.png"), System.Drawing.Imaging.ImageFormat.Png);
                 for (int state = 0; state < 3; state++)
                     using (Bitmap bitmap = IconFactory.Draw(32, state)) bitmap.Save(Path.Combine(folder, "tray-icon-" + state + ".png"), System.Drawing.Imaging.ImageFormat.Png);
                 // Both lists build up across all languages and are written once, after the last
