@@ -84,11 +84,11 @@ namespace MixSpeech {
                     // and expected stamp text depend on whether the directory name is the
                     // 16-character prefix.
                     if (model.id != "parakeet-tdt-0.6b-v3-int8") return false;
-                    bool parakeetSlug = Path.GetFileName(dir) == "1495e91b59d7fc53ddca91f3431758ec99f8fa253fdb0e1e851be0f72b14b0f9".Substring(0, 16);
+                    bool parakeetSlug = Path.GetFileName(dir) == SpeechEngine.ModelArchiveHash.Substring(0, 16);
                     string stamp = Path.Combine(dir, parakeetSlug ? "verified.sha256" : "verified.files.sha256");
                     ModelPaths.RejectLinks(stamp);
                     if (new FileInfo(stamp).Length > 256 || File.ReadAllText(stamp).Trim()
-                        != (parakeetSlug ? "1495e91b59d7fc53ddca91f3431758ec99f8fa253fdb0e1e851be0f72b14b0f9" : model.revision)) return false;
+                        != (parakeetSlug ? SpeechEngine.ModelArchiveHash : model.revision)) return false;
                 }
                 return FilesMatch(dir, model, false, CancellationToken.None);
             } catch (Exception e) {
@@ -113,7 +113,7 @@ namespace MixSpeech {
                     // This legacy directory is matched to the builtin model even if the current
                     // catalogue lacks it.
                     bool legacyParakeet = Path.GetFileName(parent) == "parakeet-tdt-0.6b-v3-int8"
-                        && Path.GetFileName(dir) == "1495e91b59d7fc53ddca91f3431758ec99f8fa253fdb0e1e851be0f72b14b0f9".Substring(0, 16);
+                        && Path.GetFileName(dir) == SpeechEngine.ModelArchiveHash.Substring(0, 16);
                     CatalogModel match = legacyParakeet ? MixSpeech.Catalog.Builtin().models[0]
                         : Catalog.models.FirstOrDefault(m => m.id == Path.GetFileName(parent)
                             && m.revision == Path.GetFileName(dir));
