@@ -217,12 +217,12 @@ namespace MixSpeech
         public static byte[][] Check(bool enabled, string version, CancellationToken token)
         {
             if (!enabled) return null;
-            string url = Endpoint; var result = new byte[2][];
+            var result = new byte[2][];
             for (int i = 0; i < 2; i++)
             {
                 using (var value = new MemoryStream())
                 {
-                    Fetch(url + (i == 0 ? "" : ".sig"), value, i == 0 ? 65536 : 64, version, null, token);
+                    Fetch(Endpoint + (i == 0 ? "" : ".sig"), value, i == 0 ? 65536 : 64, version, null, token);
                     result[i] = value.ToArray();
                 }
             }

@@ -24,8 +24,7 @@ namespace MixSpeech {
     double energy;
     internal bool HasSpeech { get { return voiced >= 6; } }
     internal void Add(float[] pcm) {
-      foreach (float value in pcm) {
-        float sample = (float)value;
+      foreach (float sample in pcm) {
         energy += (double)sample * sample;
         if (++samples == 320) {
           if (energy / 320 >= 0.00002512) voiced++;

@@ -317,7 +317,7 @@ namespace MixVoice
         {
             // Overlay frames are resampled to the scale instead of being drawn again at a larger
             // size.
-            using (Bitmap copy = new Bitmap((System.Drawing.Image)frame,
+            using (Bitmap copy = new Bitmap(frame,
                 new Size((int)(frame.Width * dumpScale), (int)(frame.Height * dumpScale))))
                 copy.Save(Path.Combine(folder, name + ".png"), System.Drawing.Imaging.ImageFormat.Png);
         }

@@ -20,7 +20,7 @@ namespace MixVoice{sealed class RecordingKeyHook:IDisposable{
    int watch=Policy.Choice==RecordingKey.RightControl?0xA3:Policy.Choice==RecordingKey.RightAlt?0xA5:0x20;
    // Flag 0x10 marks injected input, so only physical presses of the watched key take a modifier
    // snapshot.
-   if(start&&(long)k.Key==watch&&(k.Flags&0x10)==0){
+   if(start&&k.Key==watch&&(k.Flags&0x10)==0){
     down=Policy.Choice==RecordingKey.ControlShiftSpace&&Native.Held(0x11)&&Native.Held(0x10)&&!Native.Held(0x12);
     // The watched right key is itself down, so only left Control (0xA2), not generic Control,
     // counts as an extra modifier.

@@ -18,7 +18,7 @@ internal sealed class SettingsWindow : AppWindow
         CardPanel record=Group("Запись",32,88), mic=Group("Микрофон",424,88), model=Group("Модель",32,368), general=Group("Общие",424,368);
         // Items must stay in RecordingKey enum order, because the selected index is cast straight
         // to and from the enum; mode index 1 means toggle mode.
-        ComboBox keys=Combo(new[] {"Правый Ctrl","Правый Alt","Ctrl+Shift+Space"},(int)Preferences.Key,328); string[] recordingModes={"Режим: удерживать","Режим: нажать-нажать"}; ComboBox mode=Combo(recordingModes,Preferences.ToggleMode?1:0,328);
+        ComboBox keys=Combo(new[] {"Правый Ctrl","Правый Alt","Ctrl+Shift+Space"},(int)Preferences.Key,328); ComboBox mode=Combo(new[] {"Режим: удерживать","Режим: нажать-нажать"},Preferences.ToggleMode?1:0,328);
         record.Controls.Add(Theme.Text(L10n.T("Клавиша записи"),24,56,328,24,true)); Place(record,keys,24,88); Place(record,mode,24,136);
         CheckBox sounds=Check("Звук начала и конца записи",Preferences.Sounds,328); Place(record,sounds,24,184); sounds.Height=48;
         microphone=new MicrophoneControl(sample,328); Place(mic,microphone,24,56);

@@ -70,7 +70,7 @@ internal sealed class SpeechLanguageWindow:AppWindow
             language.Enabled=mode.SelectedIndex==1;preferred.Enabled=mode.SelectedIndex==2;};
         // ItemCheck fires before CheckedIndices changes, so explain is posted to run afterwards;
         // before the handle exists there is no queue to post to.
-        mode.SelectedIndexChanged+=delegate{explain();};language.SelectedIndexChanged+=delegate{explain();};pinModel.SelectedIndexChanged+=delegate{if(!updating)explain();};preferred.ItemCheck+=delegate{if(IsHandleCreated)BeginInvoke((Action)explain);};explain();
+        mode.SelectedIndexChanged+=delegate{explain();};language.SelectedIndexChanged+=delegate{explain();};pinModel.SelectedIndexChanged+=delegate{if(!updating)explain();};preferred.ItemCheck+=delegate{if(IsHandleCreated)BeginInvoke(explain);};explain();
         Button save=Theme.Button("Сохранить",delegate{explain();Preferences.Speech=policy;Preferences.SaveAll();Close();},true);Place(save,32,676);AcceptButton=save;
         Button close=Theme.Button("Закрыть",Close,false);Place(close,184,676);CancelButton=close;Theme.Apply(this);
     }

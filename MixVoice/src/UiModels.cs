@@ -338,8 +338,7 @@ internal sealed class FocusTarget
     {
         FocusTarget value = new FocusTarget();
         value.Window = Native.GetForegroundWindow();
-        uint pid; uint thread = Native.GetWindowThreadProcessId(value.Window, out pid);
-        value.Process = pid;
+        uint thread = Native.GetWindowThreadProcessId(value.Window, out value.Process);
         // The size field must be set before GetGUIThreadInfo; if the call fails Focus stays zero
         // and SameHandles returns false.
         Native.GuiInfo gui = new Native.GuiInfo { Size = Marshal.SizeOf(typeof(Native.GuiInfo)) };
