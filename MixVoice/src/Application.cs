@@ -20,8 +20,8 @@ namespace MixVoice {
         bool busy;
         bool committed;
 
-        internal UpdateWindow(UpdateManifest value, byte[][] envelope, Action quit, bool sample = false) {
-            manifest = value;
+        internal UpdateWindow(UpdateManifest manifest, byte[][] envelope, Action quit, bool sample = false) {
+            this.manifest = manifest;
             signed = envelope;
             exit = quit;
             Text = L10n.T("Доступна новая версия");
@@ -30,11 +30,11 @@ namespace MixVoice {
             var title = Theme.Text(L10n.T("Доступна новая версия"), 32, 24, 616, 48);
             title.Font = new Font(Font.FontFamily, 20, FontStyle.Bold);
             Controls.Add(title);
-            Controls.Add(Theme.Text("MixVoice " + value.version, 32, 82, 616, 32));
+            Controls.Add(Theme.Text("MixVoice " + manifest.version, 32, 82, 616, 32));
             // Notes fall back to "en" when the current language has none.
-            Controls.Add(Theme.Text(value.notes.ContainsKey(L10n.Lang) ? value.notes[L10n.Lang] : value.notes["en"], 32, 128, 616, 128));
+            Controls.Add(Theme.Text(manifest.notes.ContainsKey(L10n.Lang) ? manifest.notes[L10n.Lang] : manifest.notes["en"], 32, 128, 616, 128));
             // For example, 52428800 bytes shows as 50.0 MB.
-            Controls.Add(Theme.Text(string.Format(L10n.Culture, L10n.T("Размер обновления: {0:0.0} МБ"), value.package.bytes / 1048576.0), 32, 264, 616, 28, true));
+            Controls.Add(Theme.Text(string.Format(L10n.Culture, L10n.T("Размер обновления: {0:0.0} МБ"), manifest.package.bytes / 1048576.0), 32, 264, 616, 28, true));
             status = Theme.Text("", 32, 300, 616, 48, true);
             Controls.Add(status);
             meter = new MixMeter {Left = 32, Top = 354, Width = 616, Height = 12};
@@ -101,8 +101,8 @@ namespace MixVoice {
                 later.Enabled = false;
                 // A trailing backslash is trimmed because a backslash before the closing quote
                 // would escape the quote when the argument is parsed.
-                var process = new ProcessStartInfo(Path.Combine(helper, "MixVoice.Updater.exe"), Quote(application.TrimEnd('\\')) + " " + Quote(download) + " " + Process.GetCurrentProcess().Id) {UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = helper};
-                using (var child = Process.Start(process)) {
+                var startInfo = new ProcessStartInfo(Path.Combine(helper, "MixVoice.Updater.exe"), Quote(application.TrimEnd('\\')) + " " + Quote(download) + " " + Process.GetCurrentProcess().Id) {UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = helper};
+                using (var child = Process.Start(startInfo)) {
                     var ready = false;
                     // Waits up to 100 × 50 ms, about 5 s, for the helper to create helper.ready.
                     // It stops early if the helper exits, and either way without the file the
@@ -178,15 +178,15 @@ namespace MixVoice {
                         var watch = Stopwatch.StartNew();
                         var cpu = process.TotalProcessorTime;
                         double idleCpu = 0, idleSeconds = 0, recordCpu = 0;
-                        var phase = false;
+                        var recording = false;
                         timer.Tick += (_, __) => {
-                            if (!phase) {
+                            if (!recording) {
                                 idleSeconds = watch.Elapsed.TotalSeconds;
                                 idleCpu = (process.TotalProcessorTime - cpu).TotalSeconds;
                                 // The probe aborts if the overlay is still animating before it has
                                 // been shown.
                                 if (overlay.AnimationRunning) throw new InvalidOperationException();
-                                phase = true;
+                                recording = true;
                                 overlay.Present("Запись", "●", IntPtr.Zero, false);
                                 // The baselines are reset after Present so recording figures
                                 // exclude the idle phase.

@@ -94,13 +94,13 @@ internal sealed class Overlay : Form
         if (text == "Готово" || text == "Скопировано") return 3;
         return text.StartsWith("Загрузка") ? 0 : 5;
     }
-    public void Present(string text, string icon, IntPtr window, bool copy)
+    public void Present(string text, string symbol, IntPtr window, bool copy)
     {
         // A repeated recording state while already visible does not restart age, so the clock and
         // pulse continue instead of jumping back to 0:00.
         bool stableRecording = Visible && (state == 1 || state == 0) && text == "Запись";
         key = text;
-        symbol = icon;
+        this.symbol = symbol;
         canCopy = copy;
         state = Classify(text, copy);
         fading = false;
@@ -159,9 +159,9 @@ internal sealed class Overlay : Form
     /// </summary>
     Bitmap BackgroundLayer()
     {
-        int key = Accent.ToArgb();
+        int argb = Accent.ToArgb();
         Bitmap cached;
-        if (backgrounds.TryGetValue(key, out cached)) return cached;
+        if (backgrounds.TryGetValue(argb, out cached)) return cached;
         Bitmap layer = new Bitmap(680, 170, PixelFormat.Format32bppArgb);
         using (Graphics g = Graphics.FromImage(layer))
         {
@@ -174,7 +174,7 @@ internal sealed class Overlay : Form
                 using (Pen edge = new Pen(Color.FromArgb(190, Accent), 1.2f)) g.DrawPath(edge, path);
             }
         }
-        backgrounds.Add(key, layer);
+        backgrounds.Add(argb, layer);
         return layer;
     }
     /// <summary>
@@ -201,7 +201,7 @@ internal sealed class Overlay : Form
                 using (GraphicsPath panel = Theme.Round(new RectangleF(42, top, 596, height + 16), 12))
                 using (SolidBrush panelFill = new SolidBrush(Color.FromArgb(225, Theme.Card))) g.FillPath(panelFill, panel);
                 RectangleF partialBox = new RectangleF(58, top + 8, 566, height + 1);
-                using (SolidBrush sub = new SolidBrush(Theme.Muted)) g.DrawString(partial, statusFont, sub, partialBox, format);
+                using (SolidBrush muted = new SolidBrush(Theme.Muted)) g.DrawString(partial, statusFont, muted, partialBox, format);
                 // The stable prefix is redrawn in ink, clipped to its measured regions. It uses
                 // the same box and format so glyphs land exactly over the muted copy.
                 if (stableCharacters > 0)

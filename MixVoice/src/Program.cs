@@ -85,9 +85,9 @@ namespace MixVoice
                             timer.Interval = seconds * 1000;
                             // The figure is written before the message loop starts. Without
                             // --load-model the file holds 0.000.
-                            double pss = args.Length > 3 && args[3] == "--load-model" ?
+                            double loadSeconds = args.Length > 3 && args[3] == "--load-model" ?
                                 app.DiagnosticLoad() : 0.0;
-                            File.WriteAllText(args[2], pss.ToString("F3", CultureInfo.InvariantCulture));
+                            File.WriteAllText(args[2], loadSeconds.ToString("F3", CultureInfo.InvariantCulture));
                             timer.Tick += delegate { app.ExitThread(); };
                             timer.Start();
                             Application.Run(app);
@@ -270,8 +270,8 @@ namespace MixVoice
                         version = "0.1.0-alpha.3", package = new UpdatePackage { bytes = 80000000 },
                         notes = new Dictionary<string,string> { { language,
                             L10n.T("Подписанные обновления с сохранением настроек и моделей.") } } };
-                    using (UpdateWindow read = new UpdateWindow(manifest, null, delegate { }, true))
-                        SaveWindow(read, folder, language + "-update");
+                    using (UpdateWindow update = new UpdateWindow(manifest, null, delegate { }, true))
+                        SaveWindow(update, folder, language + "-update");
                     using (ImprovementWindow improvement = new ImprovementWindow(
                         engine.Store.Catalog.models[0], delegate { }))
                         SaveWindow(improvement, folder, language + "-improvement");

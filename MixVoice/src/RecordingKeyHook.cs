@@ -16,18 +16,18 @@ namespace MixVoice{sealed class RecordingKeyHook:IDisposable{
  public RecordingKeyHook(Action<KeyAction> action,bool install){this.action=action;callback=KeyboardEvent;if(install){hook=SetWindowsHookEx(13,callback,GetModuleHandle(null),0);if(hook==IntPtr.Zero)throw new InvalidOperationException();}}
   IntPtr KeyboardEvent(int code,IntPtr message,IntPtr data){if(code>=0){
    var k=(Keyboard)Marshal.PtrToStructure(data,typeof(Keyboard));
-   bool start=(long)message==0x0100||(long)message==0x0104,down=false,modifier=false;
+   bool pressed=(long)message==0x0100||(long)message==0x0104,chord=false,otherModifier=false;
    int watch=Policy.Choice==RecordingKey.RightControl?0xA3:Policy.Choice==RecordingKey.RightAlt?0xA5:0x20;
    // Flag 0x10 marks injected input, so only physical presses of the watched key take a modifier
    // snapshot.
-   if(start&&k.Key==watch&&(k.Flags&0x10)==0){
-    down=Policy.Choice==RecordingKey.ControlShiftSpace&&Native.Held(0x11)&&Native.Held(0x10)&&!Native.Held(0x12);
+   if(pressed&&k.Key==watch&&(k.Flags&0x10)==0){
+    chord=Policy.Choice==RecordingKey.ControlShiftSpace&&Native.Held(0x11)&&Native.Held(0x10)&&!Native.Held(0x12);
     // The watched right key is itself down, so only left Control (0xA2), not generic Control,
     // counts as an extra modifier.
-    modifier=Policy.Choice==RecordingKey.RightAlt?Native.Held(0x11)||Native.Held(0x10)||Native.Held(0x5B)||Native.Held(0x5C):Native.Held(0x12)||Native.Held(0x10)||Native.Held(0xA2)||Native.Held(0x5B)||Native.Held(0x5C);
+    otherModifier=Policy.Choice==RecordingKey.RightAlt?Native.Held(0x11)||Native.Held(0x10)||Native.Held(0x5B)||Native.Held(0x5C):Native.Held(0x12)||Native.Held(0x10)||Native.Held(0xA2)||Native.Held(0x5B)||Native.Held(0x5C);
    }
    // The mask gives a non-negative long after wraparound, e.g. -1 becomes 4294967295.
-   KeyAction result=Policy.Feed((int)k.Key,start,(k.Flags&0x10)!=0,Environment.TickCount&0xffffffff,down,modifier);
+   KeyAction result=Policy.Feed((int)k.Key,pressed,(k.Flags&0x10)!=0,Environment.TickCount&0xffffffff,chord,otherModifier);
    bool swallowed=Policy.Swallow;
      if (Policy.NeedsTick && PollRequested != null) PollRequested();
    if(result!=KeyAction.None)action(result);

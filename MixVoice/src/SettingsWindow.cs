@@ -11,7 +11,7 @@ internal sealed class SettingsWindow : AppWindow
     /// In sample mode the startup entry lives in memory and a catalog model is shown, so the real
     /// registry and model choice are left alone; a passed store overrides both.
     /// </summary>
-    internal SettingsWindow(SpeechEngine engine, System.Action models, System.Action apply, bool sample = false, IStartupStore startup = null, CatalogModel sampleModel = null)
+    internal SettingsWindow(SpeechEngine engine, System.Action showModels, System.Action apply, bool sample = false, IStartupStore startup = null, CatalogModel sampleModel = null)
     {
         Text = L10n.T("Настройки"); ClientSize = new Size(832, 768);
         Label title=Theme.Text(L10n.T("Настройки"),32,24,768,48); title.Font=new Font(Font.FontFamily,22,FontStyle.Bold); Controls.Add(title);
@@ -31,7 +31,7 @@ internal sealed class SettingsWindow : AppWindow
         // The speech-language dialog may change the policy, so the active model is selected again
         // and the three labels are refreshed; sample mode keeps its sample model.
         Button language=Theme.Button("Язык речи…",()=>{using(SpeechLanguageWindow window=new SpeechLanguageWindow(engine,sample))window.ShowDialog(this);if(sample)return;ModelInfo current=Preferences.Speech.Select(engine.EnumerateModels(),Preferences.ModelId,Preferences.ModelRevision);name.Text=current==null?L10n.T("Не установлена"):ModelPresentation.Name(current.Definition);technical.Text=current==null?"":current.Definition.displayName;recognitionMode.Text=current==null?"":ModelPresentation.Mode(current.Definition);},false);language.AutoSize=false;language.Width=204;Place(model,language,148,192);
-        Place(model,Theme.Button("Модели…",models,false),24,192);
+        Place(model,Theme.Button("Модели…",showModels,false),24,192);
         general.Controls.Add(Theme.Text(L10n.T("Язык интерфейса"),24,56,328,24,true));
         // Index 0 is Auto and the rest are L10n.Languages shifted by one; a stored value not in
         // the list, such as "auto", gives IndexOf -1, plus 1 is 0.

@@ -174,15 +174,15 @@ namespace MixVoice
             CancellationToken token = updateCheck.Token;
             try
             {
-                byte[][] objects = await Task.Run(delegate { return UpdateTransport.Check(Preferences.CheckUpdates, AppInfo.Version, token); });
+                byte[][] envelope = await Task.Run(delegate { return UpdateTransport.Check(Preferences.CheckUpdates, AppInfo.Version, token); });
                 token.ThrowIfCancellationRequested();
-                if (!Preferences.CheckUpdates || exiting || objects == null) return;
-                UpdateManifest update = UpdateManifest.Verify(objects[0], objects[1], AppInfo.Version);
+                if (!Preferences.CheckUpdates || exiting || envelope == null) return;
+                UpdateManifest update = UpdateManifest.Verify(envelope[0], envelope[1], AppInfo.Version);
                 // An update found while recording or while another window is open is dropped until
                 // the next check.
                 if (Busy || settings != null || welcome != null || catalogWindow != null) return;
                 updating = true;
-                using (UpdateWindow window = new UpdateWindow(update, objects, ExitThread, false)) window.ShowDialog();
+                using (UpdateWindow window = new UpdateWindow(update, envelope, ExitThread, false)) window.ShowDialog();
             }
             catch (OperationCanceledException) { }
             catch (System.Net.WebException) { }

@@ -336,14 +336,14 @@ internal sealed class FocusTarget
     private bool initialSafe;
     public static FocusTarget Capture()
     {
-        FocusTarget value = new FocusTarget();
-        value.Window = Native.GetForegroundWindow();
-        uint thread = Native.GetWindowThreadProcessId(value.Window, out value.Process);
+        FocusTarget target = new FocusTarget();
+        target.Window = Native.GetForegroundWindow();
+        uint thread = Native.GetWindowThreadProcessId(target.Window, out target.Process);
         // The size field must be set before GetGUIThreadInfo; if the call fails Focus stays zero
         // and SameHandles returns false.
         Native.GuiInfo gui = new Native.GuiInfo { Size = Marshal.SizeOf(typeof(Native.GuiInfo)) };
-        if (Native.GetGUIThreadInfo(thread, ref gui)) value.Focus = gui.Focus;
-        return value;
+        if (Native.GetGUIThreadInfo(thread, ref gui)) target.Focus = gui.Focus;
+        return target;
     }
     public bool SameHandles()
     {
