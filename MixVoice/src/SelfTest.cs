@@ -139,14 +139,14 @@ namespace MixVoice {
                     p.Feed(key, true, false, 2100, true, false);
                     Assert(p.Tick(2300) == KeyAction.Press);
                 }
-                RecordingKeyPolicy activeToggle = new RecordingKeyPolicy { Choice = RecordingKey.RightAlt };
-                // With the fifth flag set, holding RightAlt never produces Press.
-                activeToggle.Feed(165, true, false, 0, false, true);
-                Assert(activeToggle.Tick(500) == KeyAction.None);
+                RecordingKeyPolicy withModifier = new RecordingKeyPolicy { Choice = RecordingKey.RightAlt };
+                // With the other-modifier flag set, holding RightAlt never produces Press.
+                withModifier.Feed(165, true, false, 0, false, true);
+                Assert(withModifier.Tick(500) == KeyAction.None);
                 // Choice is left at its default, and feeding 163 must produce nothing.
-                RecordingKeyPolicy leftControl = new RecordingKeyPolicy();
-                leftControl.Feed(163, true, false, 0, false, false);
-                Assert(leftControl.Feed(163, false, false, 100, false, false) == KeyAction.None && leftControl.Tick(500) == KeyAction.None);
+                RecordingKeyPolicy shortTap = new RecordingKeyPolicy();
+                shortTap.Feed(163, true, false, 0, false, false);
+                Assert(shortTap.Feed(163, false, false, 100, false, false) == KeyAction.None && shortTap.Tick(500) == KeyAction.None);
             });
             Check("text-postprocessor-ru-en-mixed-and-existing-digits", delegate {
                 // Fillers are dropped and the first letter is capitalised, while English terms
@@ -311,20 +311,20 @@ namespace MixVoice {
             Check("clipboard-all-formats-and-sequence", delegate {
                 FakeClipboard clipboard = new FakeClipboard();
                 object original = clipboard.Value;
-                bool preserved;
-                Assert(ClipboardTransfer.Run(clipboard, "synthetic", () => true, delegate { }, delegate { }, out preserved));
-                Assert(preserved && ReferenceEquals(original, clipboard.Value));
+                bool attempted;
+                Assert(ClipboardTransfer.Run(clipboard, "synthetic", () => true, delegate { }, delegate { }, out attempted));
+                Assert(attempted && ReferenceEquals(original, clipboard.Value));
                 object fresh = new object(); bool ignored;
                 // The paste step changes the sequence number the way an outside writer would.
                 // Restore must then be skipped so that the newer data survives.
                 ClipboardTransfer.Run(clipboard, "synthetic", () => true, delegate { clipboard.Value = fresh; clipboard.Number++; }, delegate { }, out ignored);
                 Assert(ReferenceEquals(fresh, clipboard.Value));
                 original = clipboard.Value;
-                Assert(!ClipboardTransfer.Run(clipboard, "synthetic", () => false, delegate { throw new Exception(); }, delegate { }, out preserved) && !preserved && ReferenceEquals(original, clipboard.Value));
+                Assert(!ClipboardTransfer.Run(clipboard, "synthetic", () => false, delegate { throw new Exception(); }, delegate { }, out attempted) && !attempted && ReferenceEquals(original, clipboard.Value));
                 clipboard.ChangeDuringCapture = true;
                 // The sequence number moves during Capture, so the snapshot cannot be trusted. Run
-                // reports failure and does not claim to have preserved anything.
-                Assert(!ClipboardTransfer.Run(clipboard, "synthetic", () => true, delegate { throw new Exception(); }, delegate { }, out preserved) && !preserved);
+                // reports failure and never attempts the paste.
+                Assert(!ClipboardTransfer.Run(clipboard, "synthetic", () => true, delegate { throw new Exception(); }, delegate { }, out attempted) && !attempted);
             });
             Check("core-session-cancel-and-explicit-unsupported", delegate {
                 using (SpeechEngine engine = new SpeechEngine(Path.Combine(folder, "empty-model-cache"))) {
@@ -397,11 +397,11 @@ namespace MixVoice {
                     foreach (string code in L10n.Languages) {
                         Preferences.Language = L10n.Preference(code); Preferences.SaveAll(); Preferences.ApplyLanguage();
                         Assert(L10n.Lang == code && File.ReadAllLines(Path.Combine(StoragePaths.SettingsRoot, "preferences.ini")).Contains("language=" + code));
-                        string grouping = code == "en" ? "." : ",";
+                        string decimalSeparator = code == "en" ? "." : ",";
                         // 1610612736 is 1.5 × 2^30, so it must show as "1.5" in English and "1,5"
                         // elsewhere.
-                        Assert(ModelPresentation.Bytes(1610612736L).Contains("1" + grouping + "5"));
-                        Assert(string.Format(L10n.Culture, L10n.T("Распознано за {0:0.0} с"), 1.5).Contains("1" + grouping + "5"));
+                        Assert(ModelPresentation.Bytes(1610612736L).Contains("1" + decimalSeparator + "5"));
+                        Assert(string.Format(L10n.Culture, L10n.T("Распознано за {0:0.0} с"), 1.5).Contains("1" + decimalSeparator + "5"));
                         Assert(ModelPresentation.Bytes(1610612736L).EndsWith(code == "ru" ? "ГБ" : code == "fr" ? "Go" : "GB"));
                     }
                     Assert(L10n.Preference("invalid") == "auto");
@@ -516,25 +516,25 @@ namespace MixVoice {
             Check("clipboard-delayed-receipt-timeout-and-new-data", delegate {
                 foreach (int delay in new[] { 300, 600, 1000 }) {
                     ReceiptFixture f = new ReceiptFixture(); object original = f.Value;
-                    FakeClipboard newer = new FakeClipboard(); object fresh = newer.Value; bool ignored;
+                    FakeClipboard newer = new FakeClipboard(); object fresh = newer.Value; bool pasteAttempted;
                     // The wait takes 250 ms and the rest of the delay is slept afterwards. The
                     // earlier transfer's restore must still leave the original value in place.
-                    ClipboardTransfer.Run(newer, "synthetic", () => true, delegate { }, delegate { Thread.Sleep(250); }, out ignored);
+                    ClipboardTransfer.Run(newer, "synthetic", () => true, delegate { }, delegate { Thread.Sleep(250); }, out pasteAttempted);
                     Thread.Sleep(delay - 250);
                     Assert(ReferenceEquals(newer.Value, fresh));
                     // While the wait runs, the clipboard must hold the dictated text.
                     // Acknowledgement after the delay must end in success, with the original value
                     // restored.
-                    Assert(ClipboardTransfer.Run(f, "synthetic", () => true, delegate { }, delegate { Thread.Sleep(delay); Assert((string)f.Value == "synthetic"); f.Acknowledge = true; }, out ignored) && ignored && ReferenceEquals(f.Value, original));
+                    Assert(ClipboardTransfer.Run(f, "synthetic", () => true, delegate { }, delegate { Thread.Sleep(delay); Assert((string)f.Value == "synthetic"); f.Acknowledge = true; }, out pasteAttempted) && pasteAttempted && ReferenceEquals(f.Value, original));
                 }
-                ReceiptFixture missing = new ReceiptFixture(); bool preserved;
+                ReceiptFixture missing = new ReceiptFixture(); bool attempted;
                 // When receipt is never acknowledged, Run fails but calls Preserve and leaves the
                 // dictated text on the clipboard.
-                Assert(!ClipboardTransfer.Run(missing, "synthetic", () => true, delegate { }, delegate { }, out preserved) && preserved && missing.Preserved && (string)missing.Value == "synthetic");
+                Assert(!ClipboardTransfer.Run(missing, "synthetic", () => true, delegate { }, delegate { }, out attempted) && attempted && missing.Preserved && (string)missing.Value == "synthetic");
                 ReceiptFixture changed = new ReceiptFixture(); object second = new object();
                 // Data written by someone else during the wait must not be overwritten by the
                 // restore.
-                ClipboardTransfer.Run(changed, "synthetic", () => true, delegate { }, delegate { changed.Value = second; changed.Number++; }, out preserved);
+                ClipboardTransfer.Run(changed, "synthetic", () => true, delegate { }, delegate { changed.Value = second; changed.Number++; }, out attempted);
                 Assert(ReferenceEquals(changed.Value, second));
             });
             Check("speech-language-routing-pins-coverage-and-persistence", delegate {
@@ -547,27 +547,27 @@ namespace MixVoice {
                 ModelInfo multi = make("parakeet-tdt-0.6b-v3-int8", false);
                 ModelInfo whisper = make("whisper-base-int8", false);
                 ModelInfo gigaam = make("gigaam-v3-e2e-rnnt-int8", false);
-                ModelInfo[] refs = { multi, whisper, gigaam };
+                ModelInfo[] installed = { multi, whisper, gigaam };
                 SpeechLanguagePolicy policy = new SpeechLanguagePolicy();
                 // In auto mode the current model is kept, and the hint stays "auto".
-                Assert(policy.Select(refs, multi.Id, multi.Revision) == multi && policy.Hint == "auto");
+                Assert(policy.Select(installed, multi.Id, multi.Revision) == multi && policy.Hint == "auto");
                 policy.Mode = "manual"; policy.Language = "ru"; policy.Pins["ru"] = gigaam.Id;
-                Assert(policy.Select(refs, multi.Id, multi.Revision) == gigaam && policy.Hint == "ru");
+                Assert(policy.Select(installed, multi.Id, multi.Revision) == gigaam && policy.Hint == "ru");
                 // A pinned model that is not installed gives null rather than a fallback. So does
                 // a revoked copy of it.
                 Assert(policy.Select(new[] { multi, whisper }, multi.Id, multi.Revision) == null);
                 Assert(policy.Select(new[] { multi, whisper, make(gigaam.Id, true) }, multi.Id, multi.Revision) == null);
                 // An unpinned language is routed to an installed model that covers it. A language
                 // no model covers gives null.
-                policy.Language = "zh"; Assert(policy.Select(refs, multi.Id, multi.Revision) == whisper);
-                policy.Language = "xx"; Assert(policy.Select(refs, multi.Id, multi.Revision) == null);
+                policy.Language = "zh"; Assert(policy.Select(installed, multi.Id, multi.Revision) == whisper);
+                policy.Language = "xx"; Assert(policy.Select(installed, multi.Id, multi.Revision) == null);
                 policy.Mode = "preferred"; policy.Preferred = new[] { "ru", "zh" };
                 // In preferred mode, one model must cover every preferred language, or the result
                 // is null.
-                Assert(policy.Hint == "auto" && policy.Select(refs, multi.Id, multi.Revision) == whisper);
+                Assert(policy.Hint == "auto" && policy.Select(installed, multi.Id, multi.Revision) == whisper);
                 Assert(policy.Select(new[] { multi, gigaam }, multi.Id, multi.Revision) == null);
                 policy.Preferred = new[] { "ru", "en" };
-                Assert(policy.Select(refs, multi.Id, multi.Revision) == multi);
+                Assert(policy.Select(installed, multi.Id, multi.Revision) == multi);
                 Assert(policy.Select(new ModelInfo[0], multi.Id, multi.Revision) == null);
                 SpeechLanguagePolicy original = Preferences.Speech;
                 try {
