@@ -37,10 +37,10 @@ namespace MixSpeech
         /// Compares digit strings without parsing, so huge numbers cannot overflow; with no leading
         /// zeros the longer string is larger, e.g. "10" &gt; "9".
         /// </summary>
-        static int Number(string a, string b) { return a.Length == b.Length ? string.CompareOrdinal(a, b) : a.Length.CompareTo(b.Length); }
+        static int CompareNumbers(string a, string b) { return a.Length == b.Length ? string.CompareOrdinal(a, b) : a.Length.CompareTo(b.Length); }
         public int CompareTo(SemVersion other)
         {
-            for (int i = 0; i < 3; i++) { int c = Number(core[i], other.core[i]); if (c != 0) return c; }
+            for (int i = 0; i < 3; i++) { int c = CompareNumbers(core[i], other.core[i]); if (c != 0) return c; }
             // A release outranks any prerelease of the same core, e.g. 1.0.0 > 1.0.0-rc.1; two
             // releases compare equal.
             if (pre.Length == 0 || other.pre.Length == 0) return (pre.Length == 0 ? 1 : 0).CompareTo(other.pre.Length == 0 ? 1 : 0);
@@ -49,7 +49,7 @@ namespace MixSpeech
                 bool left = Regex.IsMatch(pre[i], "\\A[0-9]+\\z"), right = Regex.IsMatch(other.pre[i], "\\A[0-9]+\\z");
                 // Numeric identifiers rank below alphanumeric ones; two alphanumeric identifiers
                 // compare ordinally.
-                int c = left && right ? Number(pre[i], other.pre[i]) : left != right ? (left ? -1 : 1) : string.CompareOrdinal(pre[i], other.pre[i]);
+                int c = left && right ? CompareNumbers(pre[i], other.pre[i]) : left != right ? (left ? -1 : 1) : string.CompareOrdinal(pre[i], other.pre[i]);
                 if (c != 0) return c;
             }
             // With an equal common prefix, more identifiers rank higher: 1.0.0-alpha <
@@ -220,10 +220,10 @@ namespace MixSpeech
             var result = new byte[2][];
             for (int i = 0; i < 2; i++)
             {
-                using (var value = new MemoryStream())
+                using (var body = new MemoryStream())
                 {
-                    Fetch(Endpoint + (i == 0 ? "" : ".sig"), value, i == 0 ? 65536 : 64, version, null, token);
-                    result[i] = value.ToArray();
+                    Fetch(Endpoint + (i == 0 ? "" : ".sig"), body, i == 0 ? 65536 : 64, version, null, token);
+                    result[i] = body.ToArray();
                 }
             }
             return result;

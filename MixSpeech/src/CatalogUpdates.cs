@@ -24,13 +24,13 @@ namespace MixSpeech {
             root = modelRoot;
             Catalog builtin = Catalog.Builtin();
             try {
-                string setting = Stored("catalog.source", 2048);
-                source = setting == null ? null : System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(setting)).Trim();
+                string sourcePath = Stored("catalog.source", 2048);
+                source = sourcePath == null ? null : System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(sourcePath)).Trim();
                 if (source == "") source = null;
-                string data = Stored("catalog.json", 1 << 20), signature = Stored("catalog.json.sig", 64);
+                string catalogPath = Stored("catalog.json", 1 << 20), signaturePath = Stored("catalog.json.sig", 64);
                 // Only a stored catalogue older than the built-in one is a rollback: after an update
                 // of the program, the built-in catalogue may be the newer.
-                if (data != null) Current = Accept(File.ReadAllBytes(data), signature == null ? null : File.ReadAllBytes(signature), builtin.version - 1);
+                if (catalogPath != null) Current = Accept(File.ReadAllBytes(catalogPath), signaturePath == null ? null : File.ReadAllBytes(signaturePath), builtin.version - 1);
             } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
                 LastError = ErrorMessages.Code(e);
             }

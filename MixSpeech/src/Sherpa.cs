@@ -101,7 +101,7 @@ namespace MixSpeech.Sherpa {
     // Capped so that a decode leaves cores for audio capture and the UI.
     internal static readonly int Threads = Math.Min(4, Environment.ProcessorCount);
 
-    internal static string File(string directory, CatalogModel definition, string role) {
+    internal static string ArtifactPath(string directory, CatalogModel definition, string role) {
       return ModelPaths.Within(directory, definition.artifacts.First(a => a.role == role).path);
     }
 
@@ -151,7 +151,7 @@ namespace MixSpeech.Sherpa {
       Native.Locate();
       var c = new Native.OfflineConfig { SampleRate = 16000, FeatureDim = definition.featureDim, NumThreads = Native.Threads };
       using (var s = new NativeStrings()) {
-        Func<string, IntPtr> file = role => s.Add(Native.File(modelDirectory, definition, role));
+        Func<string, IntPtr> file = role => s.Add(Native.ArtifactPath(modelDirectory, definition, role));
         switch (definition.family) {
           case "nemo-transducer": case "gigaam-rnnt":
             c.Encoder = file("encoder"); c.Decoder = file("decoder"); c.Joiner = file("joiner");
@@ -208,7 +208,7 @@ namespace MixSpeech.Sherpa {
       Native.Locate();
       var c = new Native.OnlineConfig { SampleRate = 16000, FeatureDim = definition.featureDim, NumThreads = Native.Threads };
       using (var s = new NativeStrings()) {
-        Func<string, IntPtr> file = role => s.Add(Native.File(modelDirectory, definition, role));
+        Func<string, IntPtr> file = role => s.Add(Native.ArtifactPath(modelDirectory, definition, role));
         c.Encoder = file("encoder"); c.Decoder = file("decoder"); c.Joiner = file("joiner"); c.Tokens = file("tokens");
         c.Provider = s.Add("cpu"); c.DecodingMethod = s.Add("greedy_search");
         handle = Native.SherpaOnnxCreateOnlineRecognizer(ref c);

@@ -89,21 +89,21 @@ namespace MixSpeech {
     StrictJson(string value) { text = value; }
     internal static void Check(string value) {
       // The whole text must be one value, with only whitespace after it.
-      var parser = new StrictJson(value); parser.Value(0); parser.White();
+      var parser = new StrictJson(value); parser.Value(0); parser.SkipWhitespace();
       if (parser.at != value.Length) parser.Bad();
     }
     void Bad() { throw new System.IO.IOException("CatalogSchema"); }
-    void White() { while (at < text.Length && (text[at] == ' ' || text[at] == '\r' || text[at] == '\n' || text[at] == '\t')) at++; }
-    bool Take(char c) { White(); if (at < text.Length && text[at] == c) { at++; return true; } return false; }
+    void SkipWhitespace() { while (at < text.Length && (text[at] == ' ' || text[at] == '\r' || text[at] == '\n' || text[at] == '\t')) at++; }
+    bool Take(char c) { SkipWhitespace(); if (at < text.Length && text[at] == c) { at++; return true; } return false; }
     void Need(char c) { if (!Take(c)) Bad(); }
     void Value(int depth) {
       // Nesting deeper than 64 levels is rejected, which bounds recursion.
-      if (depth > 64) Bad(); White(); if (at == text.Length) Bad();
+      if (depth > 64) Bad(); SkipWhitespace(); if (at == text.Length) Bad();
       char c = text[at];
       if (c == '{') {
         at++; if (Take('}')) return; var names = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
         // Duplicate member names are rejected, using ordinal comparison.
-        do { White(); string name = String(); if (!names.Add(name)) Bad(); Need(':'); Value(depth + 1); }
+        do { SkipWhitespace(); string name = String(); if (!names.Add(name)) Bad(); Need(':'); Value(depth + 1); }
         while (Take(',')); Need('}'); return;
       }
       if (c == '[') { at++; if (Take(']')) return; do Value(depth + 1); while (Take(',')); Need(']'); return; }
