@@ -13,7 +13,7 @@ internal class Updater {
             return 2;
         }
         var app = Path.GetFullPath(args[0]);
-        var pkg = Path.GetFullPath(args[1]);
+        var download = Path.GetFullPath(args[1]);
         string? staging = null;
         var started = false;
         try {
@@ -26,7 +26,7 @@ internal class Updater {
                 }
 
                 // The marker is written only after the caller is confirmed, before the wait.
-                File.WriteAllText(Path.Combine(pkg, "helper.ready"), "ready");
+                File.WriteAllText(Path.Combine(download, "helper.ready"), "ready");
                 // A caller still running after 60 s returns 1 with started false, so nothing is
                 // relaunched.
                 if (!caller.WaitForExit(60_000)) {
@@ -38,9 +38,9 @@ internal class Updater {
             started = true;
             // Verify the manifest against the version that is still installed.
             var version = FileVersionInfo.GetVersionInfo(Path.Combine(app, "MixVoice.exe")).ProductVersion;
-            var manifest = UpdateManifest.Verify(File.ReadAllBytes(Path.Combine(pkg, "update.json")),
-                File.ReadAllBytes(Path.Combine(pkg, "update.json.sig")), version);
-            staging = UpdateFiles.Extract(Path.Combine(pkg, "package.zip"), app, manifest,
+            var manifest = UpdateManifest.Verify(File.ReadAllBytes(Path.Combine(download, "update.json")),
+                File.ReadAllBytes(Path.Combine(download, "update.json.sig")), version);
+            staging = UpdateFiles.Extract(Path.Combine(download, "package.zip"), app, manifest,
                 CancellationToken.None);
             // The extracted MixVoice.exe must carry exactly the manifest's version.
             if (FileVersionInfo.GetVersionInfo(Path.Combine(staging, "MixVoice.exe")).ProductVersion !=
