@@ -77,7 +77,7 @@ static int load(struct object *o)
         if (!memcmp(o->file + at, "fmt ", 4) && length >= 16) o->format = o->file + at + 8;
         if (!memcmp(o->file + at, "data", 4) && o->format) { o->data = o->file + at + 8; o->frames = length / field(o->format + 12); }
     }
-    /* Tag 1 with 16 bits and a block of one sample a channel: 16-bit PCM, as the ask says. */
+    /* Tag 1 with 16 bits and a block of one sample a channel: 16-bit PCM, the only format the stand-in plays. */
     return ok && o->data && field(o->format) == 1 && field(o->format + 14) == 16 && field(o->format + 2) && field(o->format + 12) == 2 * field(o->format + 2) && rate(o);
 }
 static int present(void) { struct object o = { 0 }; int ok = load(&o); free(o.file); return ok; }
