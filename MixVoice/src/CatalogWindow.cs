@@ -212,25 +212,25 @@ namespace MixVoice
             Describe();
         }
 
-        private void Add(CatalogModel m, ModelInfo i)
+        private void Add(CatalogModel m, ModelInfo installed)
         {
             // Status precedence: revoked, then not ready, then not installed, then active, then
             // installed.
-            bool active = Active(i); string status = store.Catalog.IsRevoked(m, i == null ? null : i.Revision) ? L10n.T("Отозвана") : m.status != "ready" ? L10n.T("Экспериментальная") : i == null ? L10n.T("Не установлена") : active ? L10n.T("Активна") : L10n.T("Установлена");
-            ListViewItem item = new ListViewItem(new[] { ModelPresentation.Name(m), ModelPresentation.Bytes(m.DiskBytes), status, hardware == null ? L10n.T("Изучаем компьютер…") : ModelPresentation.Advice(m, HardwareAdvisor.Check(hardware, m, i != null), best) });
-            item.Tag = new Row { Model = m, Installed = i }; item.UseItemStyleForSubItems = false;
-            if (hardware != null) item.SubItems[3].ForeColor = Theme.AdviceColor(HardwareAdvisor.Check(hardware, m, i != null).Status);
+            bool active = Active(installed); string status = store.Catalog.IsRevoked(m, installed == null ? null : installed.Revision) ? L10n.T("Отозвана") : m.status != "ready" ? L10n.T("Экспериментальная") : installed == null ? L10n.T("Не установлена") : active ? L10n.T("Активна") : L10n.T("Установлена");
+            ListViewItem item = new ListViewItem(new[] { ModelPresentation.Name(m), ModelPresentation.Bytes(m.DiskBytes), status, hardware == null ? L10n.T("Изучаем компьютер…") : ModelPresentation.Advice(m, HardwareAdvisor.Check(hardware, m, installed != null), best) });
+            item.Tag = new Row { Model = m, Installed = installed }; item.UseItemStyleForSubItems = false;
+            if (hardware != null) item.SubItems[3].ForeColor = Theme.AdviceColor(HardwareAdvisor.Check(hardware, m, installed != null).Status);
             list.Items.Add(item);
         }
 
-        private bool Active(ModelInfo i)
+        private bool Active(ModelInfo model)
         {
-            if (i == null || Preferences.ModelId != i.Id) return false;
+            if (model == null || Preferences.ModelId != model.Id) return false;
             // With a saved revision, only that exact revision counts as active. Without one, the
             // first non-revoked installed copy of the id is active, compared by directory.
-            if (Preferences.ModelRevision.Length > 0) return Preferences.ModelRevision == i.Revision;
-            ModelInfo installed = store.EnumerateInstalled().FirstOrDefault(x => x.Id == i.Id && !x.Revoked);
-            return installed != null && installed.Directory == i.Directory;
+            if (Preferences.ModelRevision.Length > 0) return Preferences.ModelRevision == model.Revision;
+            ModelInfo installed = store.EnumerateInstalled().FirstOrDefault(x => x.Id == model.Id && !x.Revoked);
+            return installed != null && installed.Directory == model.Directory;
         }
 
         private void Describe()
